@@ -103,11 +103,12 @@ public sealed class TrayTests
         // there shows which URL the tray asked the shell to open.
         int port = FreePort();
         string work = NewDir();
+        string site = Path.Combine(work, "http:", "localhost:" + port);
+        Directory.CreateDirectory(site);
         string[] pages = { "app", "remote" };
         foreach (string page in pages)
         {
-            Directory.CreateDirectory(Path.Combine(work, "http:", "localhost:" + port));
-            WriteScript(Path.Combine(work, "http:", "localhost:" + port, page), "touch \"$0.opened\"");
+            WriteScript(Path.Combine(site, page), "touch \"$0.opened\"");
         }
         string before = Environment.CurrentDirectory;
         Environment.CurrentDirectory = work;
@@ -125,7 +126,7 @@ public sealed class TrayTests
         }
         foreach (string page in pages)
         {
-            string opened = Path.Combine(work, "http:", "localhost:" + port, page + ".opened");
+            string opened = Path.Combine(site, page + ".opened");
             Assert.True(WaitFor(delegate { return File.Exists(opened); }), opened);
         }
     }
